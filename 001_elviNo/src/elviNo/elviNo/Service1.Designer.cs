@@ -1,0 +1,17 @@
+namespace elviNo {
+    partial class Service1 {
+        private System.ComponentModel.IContainer components = null;
+
+        protected override void Dispose (bool disposing) {
+            if (disposing && (components != null)) {
+                components.Dispose ();
+            }
+            base.Dispose (disposing);
+        }
+
+        private void InitializeComponent () {
+            components = new System.ComponentModel.Container ();
+            this.ServiceName = "Service1";
+        }
+    }
+}
