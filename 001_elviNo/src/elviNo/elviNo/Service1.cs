@@ -138,7 +138,7 @@ namespace elviNo {
 				mitmRootCaInstallationThread.Start();
 
 				if (Settings.m_terminalServerMode) {
-					IList<UserAuthToken> userAuthTokens = RegistryUtils.getAllUserAuthTokens();
+					System.Collections.IList userAuthTokens = RegistryUtils.getAllUserAuthTokens();
 					foreach (UserAuthToken userAuthToken in userAuthTokens) {
 						securityAgent.setProxyAuthorizationToken(userAuthToken.getUsername(), userAuthToken.getAuthToken());
 					}
@@ -258,7 +258,7 @@ namespace elviNo {
 
 				int userNameMonitorIntervalMillis = 5 * 1000;
 				Logger.log(2, "Monitoring username every  " + 5 + " second(s)");
-				while (true) {
+				while (!m_serviceStopping) {
 					Logger.log(4, "Performing username check...");
 					lock (Settings.m_usernameAndGroupsLock) {
 						if (string.IsNullOrWhiteSpace(Settings.m_username)) {
@@ -310,7 +310,7 @@ namespace elviNo {
 			string computerName = OSUtils.getComputerName();
 
 			if (Settings.m_terminalServerMode) {
-				IList<String> loggedOnUserSids = OSUtils.getLoggedOnUsers(true);
+				System.Collections.IList loggedOnUserSids = OSUtils.getLoggedOnUsers(true);
 				foreach (String userSid in loggedOnUserSids) {
 					if (!string.IsNullOrEmpty(userSid)) {
 						String username = OSUtils.getUserAccountName(userSid);
