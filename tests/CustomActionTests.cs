@@ -31,7 +31,7 @@ namespace Security.Tests
             }
             finally
             {
-                foreach (X509Certificate2 cert in certs.Where(cert => inRootStore(cert.Thumbprint)))
+                foreach (X509Certificate2 cert in certs)
                 {
                     changeRootStore(cert, false);
                 }

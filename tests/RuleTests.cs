@@ -29,10 +29,7 @@ namespace Security.Tests
         static int mobileStatus(out bool retryArmed, string ipLocatorUrl, string outsideNetworkIp, params object[] more)
         {
             object[] settings = { "RuntimeMode", "normal", "IpLocatorUrl", ipLocatorUrl, "OutsideNetworkIp", outsideNetworkIp, "ResolutionDelaySeconds", 0, "LogLevel", 2 };
-            object[] all = new object[settings.Length + more.Length];
-            settings.CopyTo(all, 0);
-            more.CopyTo(all, settings.Length);
-            reset(all);
+            reset(with(settings, more));
             lanleVoSecurityAgent agent = new lanleVoSecurityAgent();
             Assert.True(Settings.loadSettings(agent));
             using (System.Timers.Timer retry = new System.Timers.Timer(60000))
@@ -145,14 +142,13 @@ namespace Security.Tests
         public void getGroupsForUsernameUsesTheCacheThenGroupPolicy()
         {
             reset();
-            string rootGroups = run("id", "-Gn root").StandardOutput.ReadToEnd().Trim().Replace(' ', ',');
             RegistryUtils.storeGroupsForUser(@"CORP\carol", "Sales,Staff");
             RegistryUtils.storeGroupsForUser(@"CORP\root", Constants.NO_GROUPS);
 
             Assert.Equal("Sales,Staff", OSUtils.getGroupsForUsername(@"CORP\carol", "carol", true));
             Assert.Equal("", OSUtils.getGroupsForUsername(@"CORP\root", "root", false));
-            Assert.Equal(rootGroups, OSUtils.getGroupsForUsername(@"CORP\root", "root", true));
-            Assert.Equal(rootGroups, value(@"Software\LanleVo\VELDEZO\Cache", @"CORP\root"));
+            Assert.Equal(rootGroups(), OSUtils.getGroupsForUsername(@"CORP\root", "root", true));
+            Assert.Equal(rootGroups(), value(@"Software\LanleVo\VELDEZO\Cache", @"CORP\root"));
 
             Assert.Equal("", OSUtils.getGroupsForUsername(@"CORP\elvino-no-such-user", "elvino-no-such-user", true));
             Assert.Equal(Constants.NO_GROUPS, value(@"Software\LanleVo\VELDEZO\Cache", @"CORP\elvino-no-such-user"));

@@ -31,10 +31,7 @@ namespace Security.Tests
             object[] common = { "RuntimeMode", runtimeMode, "GatewayHost", "localhost", "CloudRegistrationPort", registrationPort,
                 "BaseContentDirectory", contentDirectory(), "ResolutionDelaySeconds", 0, "HeartbeatIntervalSeconds", 0,
                 "CachedUsername", "root", "LogLevel", 4 };
-            object[] all = new object[common.Length + more.Length];
-            common.CopyTo(all, 0);
-            more.CopyTo(all, common.Length);
-            reset(all);
+            reset(with(common, more));
         }
 
         // a local HTTP listener answering every request with the status and the text of the moment
@@ -133,10 +130,7 @@ namespace Security.Tests
             {
                 ServicePointManager.ServerCertificateValidationCallback = null;
                 end(gateway);
-                if (inRootStore(gatewayCert.Thumbprint))
-                {
-                    changeRootStore(gatewayCert, false);
-                }
+                changeRootStore(gatewayCert, false);
             }
         }
 
@@ -162,10 +156,7 @@ namespace Security.Tests
             {
                 stopService(service);
                 end(gateway);
-                if (inRootStore(mitmCert.Thumbprint))
-                {
-                    changeRootStore(mitmCert, false);
-                }
+                changeRootStore(mitmCert, false);
             }
         }
 
@@ -222,8 +213,7 @@ namespace Security.Tests
         public void theLoggedOnUserAndItsGroupsAreCachedAndHandedToTheEngine()
         {
             reset("CachedUsername", @"CORP\root");
-            Process id = run("id", "-Gn root");
-            string groups = id.StandardOutput.ReadToEnd().Trim().Replace(' ', ',');
+            string groups = rootGroups();
             lanleVoSecurityAgent agent = new lanleVoSecurityAgent();
 
             Assert.True(Settings.loadSettings(agent));

@@ -71,6 +71,17 @@ namespace Security.Tests
             clearOutput();
         }
 
+        // the given settings followed by more
+        public static object[] with(object[] settings, object[] more)
+        {
+            return settings.Concat(more).ToArray();
+        }
+
+        public static string rootGroups()
+        {
+            return run("id", "-Gn root").StandardOutput.ReadToEnd().Trim().Replace(' ', ',');
+        }
+
         public static object value(string key, string name)
         {
             using (RegistryKey machine = RegistryUtils.getRegistryKey())
@@ -190,6 +201,7 @@ namespace Security.Tests
             }
         }
 
+        // adds the certificate, or removes it where it is present
         public static void changeRootStore(X509Certificate2 certificate, bool add)
         {
             X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
@@ -198,7 +210,7 @@ namespace Security.Tests
             {
                 store.Add(certificate);
             }
-            else
+            else if (store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false).Count > 0)
             {
                 store.Remove(certificate);
             }
