@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Threading;
 using elviNo;
 using Microsoft.Win32;
 using Xunit;
@@ -57,6 +59,32 @@ namespace Security.Tests
             Assert.Equal(1, mobileStatus(out retryArmed, closed, "198.51.100.5", "DefaultLocal", 0));
             Assert.Equal(0, mobileStatus(out retryArmed, closed, "198.51.100.5", "DefaultLocal", 0, "AlwaysLocal", 1));
             Assert.False(retryArmed);
+        }
+
+        [Fact]
+        public void everyRepeatedMobileCheckReachesTheLocator()
+        {
+            int port = freePort();
+            Process gateway = startGateway(port);
+            try
+            {
+                // the gateway stand-in answers 127.0.0.1, not the local network's address: mobile (a failed check would be local by DefaultLocal)
+                reset("RuntimeMode", "normal", "IpLocatorUrl", "http://127.0.0.1:" + port + "/media/action/myip", "OutsideNetworkIp", "192.0.2.4", "ResolutionDelaySeconds", 0);
+                lanleVoSecurityAgent agent = new lanleVoSecurityAgent();
+                Assert.True(Settings.loadSettings(agent));
+                for (int i = 1; i <= 4; i++)
+                {
+                    clearOutput();
+                    Thread check = new Thread(() => NetUtils.checkIfMobile(agent, new System.Timers.Timer())) { IsBackground = true };
+                    check.Start();
+                    Assert.True(check.Join(10000), "mobile check " + i + " did not return");
+                    Assert.Contains("mobile status 1 (mobile)", printed());
+                }
+            }
+            finally
+            {
+                end(gateway);
+            }
         }
 
         [Fact]

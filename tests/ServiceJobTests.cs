@@ -196,7 +196,7 @@ namespace Security.Tests
             try
             {
                 Assert.True(waitFor(() => printed().Contains("bypass filtering active")));
-                Assert.Equal(0, value(InternetSettings, "ProxyEnable"));
+                Assert.True(waitFor(() => 0.Equals(value(InternetSettings, "ProxyEnable"))));
 
                 gateway.Start();
                 Assert.True(waitFor(() => printed().Contains("bypass filtering inactive")));

@@ -41,6 +41,7 @@ namespace elviNo
 
                 var response = ((HttpWebResponse) request.GetResponse());
                 String outsideIp = new StreamReader( response.GetResponseStream()).ReadToEnd();
+                response.Close();
 
                 if (outsideIp == null || outsideIp.Length == 0)
                 {
