@@ -22,7 +22,7 @@ export PATH="$root/stubs/bin:$PATH"
 
 # the gateway's certificate, made once and trusted by Mono for the current user
 if [ ! -f "$run/gateway.crt" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=localhost/O=elviNo gateway stand-in ${run//\//\\/} $(date +%Y-%m-%dT%H:%M:%S.%N)" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=localhost/O=elviNo gateway stand-in $(date +%s%N)" \
         -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
         -keyout "$run/gateway.key" -out "$run/gateway.crt" 2>/dev/null
     cert-sync --quiet --user "$run/gateway.crt"
