@@ -18,7 +18,7 @@ namespace System.DirectoryServices.AccountManagement
         SamAccountName
     }
 
-    public class PrincipalContext
+    public class PrincipalContext : IDisposable
     {
         public PrincipalContext(ContextType contextType) : this(contextType, null)
         {
@@ -30,6 +30,11 @@ namespace System.DirectoryServices.AccountManagement
             {
                 throw new InvalidOperationException("The server could not be contacted: no domain controller here.");
             }
+        }
+
+        // nothing is held open here: the account database is read afresh on each call
+        public void Dispose()
+        {
         }
     }
 
@@ -48,7 +53,7 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public class UserPrincipal
+    public class UserPrincipal : IDisposable
     {
         private readonly string name;
         private readonly string primaryGroupId;
@@ -86,6 +91,10 @@ namespace System.DirectoryServices.AccountManagement
                 }
             }
             return groups;
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -155,6 +155,9 @@ namespace Security.Tests
             Assert.Equal(@"gate\\way", RegistryUtils.getStringParam(Parameters, "BlockPageUrl", "", false));
             Assert.Equal("default", RegistryUtils.getStringParam(Parameters, "SecurityKey", "default", false));
             Assert.Equal("default", RegistryUtils.getStringParam(Parameters, "Missing", "default", false));
+
+            Assert.Equal(@" gate\\way ", RegistryUtils.getRegistryValueAsString(@"HKEY_LOCAL_MACHINE\" + Parameters, "GatewayHost", "default"));
+            Assert.Equal("default", RegistryUtils.getRegistryValueAsString(@"HKEY_LOCAL_MACHINE\" + Parameters, "Missing", "default"));
         }
 
         [Fact]
@@ -189,6 +192,11 @@ namespace Security.Tests
 
             Assert.True(Settings.isIgnoredTerminalServerUsername(@"NT AUTHORITY\SYSTEM"));
             Assert.True(Settings.isIgnoredTerminalServerUsername(@"NT AUTHORITY\NETWORK SERVICE"));
+            Assert.False(Settings.isIgnoredTerminalServerUsername(@"CORP\alice"));
+
+            reset("TerminalServerIgnoredUsernames", "SYSTEM, svc-backup,");
+            Assert.True(Settings.loadSettings(new lanleVoSecurityAgent()));
+            Assert.True(Settings.isIgnoredTerminalServerUsername(@"CORP\svc-backup"));
             Assert.False(Settings.isIgnoredTerminalServerUsername(@"CORP\alice"));
         }
 

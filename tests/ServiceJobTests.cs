@@ -125,6 +125,10 @@ namespace Security.Tests
                 Assert.True(inRootStore(gatewayCert.Thumbprint));
                 Assert.Contains("VPN entry 'lanlevo VPN Entry' created (server localhost", printed());
                 Assert.Equal(1, agent.isVpnEntryActive("lanlevo VPN Entry"));
+
+                string missing = Path.Combine(temp, "no-such-gateway.crt");
+                CertUtils.addGatewayCert(missing);
+                Assert.NotNull(logged("Certificate does not exit: " + missing));
             }
             finally
             {
@@ -242,6 +246,21 @@ namespace Security.Tests
             Assert.False(Settings.eventsInitialized);
             Assert.Contains("lanleVoSecurityAgent: stopped", printed());
             Assert.Contains("lanleVoSecurityAgent: disposed", printed());
+        }
+
+        [Fact]
+        public void stopEndsAStartThatIsStillRetrying()
+        {
+            // a number stored as a string: the settings fail to load and the start retries every second
+            resetForService("normal", freePort(), "DSS", "5");
+            Service1 service = new Service1();
+            service.appInit(new string[0]);
+            Assert.True(waitFor(() => printed().Contains("lanleVoSecurityAgent: disposed")), "a retry left the agent it replaced undisposed");
+
+            stopService(service);
+
+            Assert.True(((Thread)field(service, "serviceThread")).Join(5000), "the start went on retrying after stop");
+            Assert.False((bool)field(service, "isAgentStarted"));
         }
 
         [DllImport("libc")]

@@ -284,10 +284,7 @@ namespace elviNo
             {
                 onLocalNetwork = true;
             }
-            else
-            {
-                isActive = securityAgent.isVpnEntryActive("lanlevo VPN Entry");
-            }
+            isActive = securityAgent.isVpnEntryActive("lanlevo VPN Entry");
 
 
             if (IsNetworkAvailable())

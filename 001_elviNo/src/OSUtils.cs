@@ -154,12 +154,10 @@ namespace elviNo
                 {
                     try
                     {
-                        Registry.LocalMachine.OpenSubKey("System"
-                                        ).OpenSubKey("CurrentControlSet"
-                                                    ).OpenSubKey("Services"
-                                                                ).OpenSubKey("TCPIP6", false
-                                                                            ).OpenSubKey("Parameters", true
-                                                                                        ).SetValue("DisabledComponents", Settings.m_disabledComponents);
+                        using (RegistryKey reg = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Services\TCPIP6\Parameters", true))
+                        {
+                            reg.SetValue("DisabledComponents", Settings.m_disabledComponents);
+                        }
                     }
                     catch (Exception e)
                     {
@@ -427,30 +425,31 @@ namespace elviNo
             String groupString = "";
             try
             {
-                PrincipalContext context = new PrincipalContext(ContextType.Machine);
-                UserPrincipal user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, fullUserName);
-
-                if (user == null)
+                using (PrincipalContext context = new PrincipalContext(ContextType.Machine))
+                using (UserPrincipal user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, fullUserName))
                 {
-                    return "";
-                }
+                    if (user == null)
+                    {
+                        return "";
+                    }
 
-                if (user.GetGroups() == null)
-                {
-                    return "";
-                }
+                    if (user.GetGroups() == null)
+                    {
+                        return "";
+                    }
 
-                foreach (GroupPrincipal grp in user.GetGroups())
-                {
-                    groupString += grp + ",";
-                }
+                    foreach (GroupPrincipal grp in user.GetGroups())
+                    {
+                        groupString += grp + ",";
+                    }
 
-                if (!String.IsNullOrWhiteSpace(groupString) && groupString[groupString.Length - 1] == ',')
-                {
-                    groupString = groupString.Substring(0, groupString.Length - 1);
-                }
+                    if (!String.IsNullOrWhiteSpace(groupString) && groupString[groupString.Length - 1] == ',')
+                    {
+                        groupString = groupString.Substring(0, groupString.Length - 1);
+                    }
 
-                return groupString;
+                    return groupString;
+                }
             }
             catch (Exception e)
             {
@@ -484,17 +483,18 @@ namespace elviNo
                     indexOfSlash > -1 &&
                     domain == fullUserName.Substring(0, indexOfSlash))
                 {
-                    PrincipalContext context = new PrincipalContext(ContextType.Domain, (String)Environment.UserDomainName);
-                    UserPrincipal user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, username);
-
-                    foreach (GroupPrincipal grp in user.GetGroups())
+                    using (PrincipalContext context = new PrincipalContext(ContextType.Domain, (String)Environment.UserDomainName))
+                    using (UserPrincipal user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, username))
                     {
-                        groupString += grp + ",";
-                    }
+                        foreach (GroupPrincipal grp in user.GetGroups())
+                        {
+                            groupString += grp + ",";
+                        }
 
-                    if (groupString.Length > 0 && groupString[groupString.Length - 1] == ',')
-                    {
-                        groupString = groupString.Substring(0, groupString.Length - 1);
+                        if (groupString.Length > 0 && groupString[groupString.Length - 1] == ',')
+                        {
+                            groupString = groupString.Substring(0, groupString.Length - 1);
+                        }
                     }
                 }
 
@@ -637,6 +637,11 @@ namespace elviNo
                         user = System.IntPtr.Zero;
                     }
                 }
+            }
+
+            if (user != System.IntPtr.Zero)
+            {
+                WTSFreeMemory(user);
             }
 
             return username;

@@ -60,7 +60,7 @@ namespace elviNo
             FileInfo fileInfo = new FileInfo(certName);
             string certPath = fileInfo.FullName;
             X509Store store = new X509Store(StoreName.TrustedPeople, StoreLocation.LocalMachine);
-            FileStream fs = new FileStream(certPath, FileMode.Open, FileAccess.Read);
+            FileStream fs = null;
             try
             {
                 if(!File.Exists(certPath))
@@ -68,6 +68,7 @@ namespace elviNo
                     Logger.log(Constants.DEBUG_LEVEL_1, "Certificate does not exit: " + certPath);
                     return;
                 }
+                fs = new FileStream(certPath, FileMode.Open, FileAccess.Read);
                 store.Open(OpenFlags.MaxAllowed);
                 X509Certificate2 X509Cert = new X509Certificate2(certPath);
                 int size = (int) fs.Length;
@@ -93,7 +94,10 @@ namespace elviNo
             finally
             {
                 store.Close();
-                fs.Close();
+                if (fs != null)
+                {
+                    fs.Close();
+                }
             }
         }
 

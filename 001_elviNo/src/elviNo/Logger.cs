@@ -23,7 +23,14 @@ namespace elviNo
             }
             catch (Exception ex)
             {
-                System.Diagnostics.EventLog.WriteEntry(Constants.sSource, "Failed to log message to event log: " + ex.ToString());
+                try
+                {
+                    System.Diagnostics.EventLog.WriteEntry(Constants.sSource, "Failed to log message to event log: " + ex.ToString());
+                }
+                catch
+                {
+                    // the event log itself is failing: there is nowhere left to report it
+                }
             }
         }
     }

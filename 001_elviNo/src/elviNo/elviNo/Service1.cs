@@ -17,6 +17,7 @@ namespace elviNo {
 		Thread hearbeatThread = null;
 		Thread userNameThread = null;
 		Thread mitmRootCaInstallationThread = null;
+		Thread serviceThread = null;
 
         public Service1 () {
             InitializeComponent ();
@@ -45,17 +46,21 @@ namespace elviNo {
 
         protected override void OnStart(string[] args) {
             Logger.init();
-            Thread serviceThread = new Thread(new ThreadStart(serviceInit));
+            serviceThread = new Thread(new ThreadStart(serviceInit));
 			serviceThread.Start();
         }
 
 		public void serviceInit() {
-			while (!isAgentStarted) {
-					serviceRun();
-					if (!isAgentStarted) {
-						Logger.log(1, "Failed Starting Cloud Connector. Will try again in 1 seconds");
-						Thread.Sleep(1000);
-					}
+			try {
+				while (!isAgentStarted && !m_serviceStopping) {
+						serviceRun();
+						if (!isAgentStarted) {
+							Logger.log(1, "Failed Starting Cloud Connector. Will try again in 1 seconds");
+							Thread.Sleep(1000);
+						}
+				}
+			} catch (ThreadInterruptedException) {
+				Logger.log(1, "Cloud Connector start thread shutting down.");
 			}
 		}
 
@@ -66,6 +71,9 @@ namespace elviNo {
 
 			Logger.log(1, "Cloud Connector starting (Version: " + Constants.version + ")...");
 			try {
+				if (securityAgent != null) {
+					securityAgent.Dispose();
+				}
 				securityAgent = new lanleVoSecurityAgent();
 			} catch (Exception e) {
 				Logger.log(2, "Something went wrong while loading Cloud Connector " + e);
@@ -160,12 +168,12 @@ namespace elviNo {
 				registrationIntervalThread.Start();
 			} else {
 				ProxyUtils.disableSystemProxy(securityAgent);
-				NetUtils.checkIfMobile(securityAgent, mobileCheckRetryTimer);
 
 				mobileCheckRetryTimer.Elapsed += new System.Timers.ElapsedEventHandler(OnMobileCheckRetryEvent);
 				mobileCheckRetryTimer.AutoReset = false;
 				mobileCheckRetryTimer.Enabled = false;
 				mobileCheckRetryTimer.Interval = 5000;
+				NetUtils.checkIfMobile(securityAgent, mobileCheckRetryTimer);
 			}
 
 			systemProxyAndCaptivePortalThread = new Thread(new ThreadStart(MonitorSystemProxyAndCaptivePortal));
@@ -465,6 +473,9 @@ namespace elviNo {
 				}
 				if (mitmRootCaInstallationThread != null) {
 					mitmRootCaInstallationThread.Interrupt();
+				}
+				if (serviceThread != null) {
+					serviceThread.Interrupt();
 				}
 			}
 

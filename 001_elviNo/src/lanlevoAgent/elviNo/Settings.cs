@@ -501,7 +501,7 @@ namespace elviNo
             {
                 foreach (string item in m_terminalServerIgnoredUsernamesList)
                 {
-                    if (fullUsername.Contains(item))
+                    if (!String.IsNullOrWhiteSpace(item) && fullUsername.Contains(item.Trim()))
                     {
                         return true;
                     }

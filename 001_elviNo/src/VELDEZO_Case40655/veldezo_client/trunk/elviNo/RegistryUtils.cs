@@ -128,7 +128,7 @@ namespace elviNo
         {
             try
             {                
-                Object val = Registry.GetValue(keyName, valueName, "");
+                Object val = Registry.GetValue(keyName, valueName, null);
                 string returnStr = "";
 
                 if (val != null)
