@@ -14,7 +14,7 @@ namespace elviNo {
 
 		Thread registrationIntervalThread = null;
 		Thread systemProxyAndCaptivePortalThread = null;
-		Thread hearbeatThread = null;
+		Thread heartbeatThread = null;
 		Thread userNameThread = null;
 		Thread mitmRootCaInstallationThread = null;
 		Thread serviceThread = null;
@@ -191,8 +191,8 @@ namespace elviNo {
 						if (Settings.m_heartbeatIntervalSeconds > 0 && Settings.m_alwaysLocal == 0) {
 							Logger.log(2, "Launching heartbeat thread with heart beats every " + Settings.m_heartbeatIntervalSeconds + " second(s)");
 
-							hearbeatThread = new Thread(new ThreadStart(sendHeartbeats));
-							hearbeatThread.Start();
+							heartbeatThread = new Thread(new ThreadStart(sendHeartbeats));
+							heartbeatThread.Start();
 						}
 					} else {
 						securityAgent.updateMobileStatus(1);
@@ -465,8 +465,8 @@ namespace elviNo {
 				if (systemProxyAndCaptivePortalThread != null) {
 					systemProxyAndCaptivePortalThread.Interrupt();
 				}
-				if (hearbeatThread != null) {
-					hearbeatThread.Interrupt();
+				if (heartbeatThread != null) {
+					heartbeatThread.Interrupt();
 				}
 				if (userNameThread != null) {
 					userNameThread.Interrupt();
