@@ -70,18 +70,16 @@ namespace elviNo
                 }
                 fs = new FileStream(certPath, FileMode.Open, FileAccess.Read);
                 store.Open(OpenFlags.MaxAllowed);
-                X509Certificate2 X509Cert = new X509Certificate2(certPath);
                 int size = (int) fs.Length;
                 
                 
-                byte[] cert = new byte[size];
+                byte[] certData = new byte[size];
 
-                fs.Read(cert, 0, size);
+                fs.Read(certData, 0, size);
 
-                byte[] certData = cert;
-                X509Certificate2 cert2 = new X509Certificate2();
-                cert2.Import(certData);
-                store.Add(cert2);
+                X509Certificate2 cert = new X509Certificate2();
+                cert.Import(certData);
+                store.Add(cert);
 
                 Logger.log(Constants.DEBUG_LEVEL_1, "Certificate is successfully added: " + certPath);
                 return;

@@ -483,7 +483,7 @@ namespace elviNo
                     indexOfSlash > -1 &&
                     domain == fullUserName.Substring(0, indexOfSlash))
                 {
-                    using (PrincipalContext context = new PrincipalContext(ContextType.Domain, (String)Environment.UserDomainName))
+                    using (PrincipalContext context = new PrincipalContext(ContextType.Domain, Environment.UserDomainName))
                     using (UserPrincipal user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, username))
                     {
                         foreach (GroupPrincipal grp in user.GetGroups())
@@ -538,7 +538,7 @@ namespace elviNo
 
             Boolean done = false;
 
-            for (int i = 0; i < (int)lines.Length; i++)
+            for (int i = 0; i < lines.Length; i++)
             {
                 if (!done && lines[i].Contains(@"The user is a part of the following security groups"))
                 {
@@ -590,7 +590,7 @@ namespace elviNo
                     {
                         Boolean userOk = true;
                         SecurityIdentifier secID = new SecurityIdentifier(o["SID"].ToString());
-                        String username = (String)secID.Translate(typeof(NTAccount)).ToString();
+                        String username = secID.Translate(typeof(NTAccount)).ToString();
 
                         if (!String.IsNullOrWhiteSpace(username))
                         {

@@ -389,9 +389,7 @@ namespace elviNo
                 // basic parameter parsing output - dump registry settings on INFO log level
                 if (m_debugLevel >= 1)
                 {
-                    String outVal = "";
-
-                    outVal = "Loaded Parameters:\r\n\r\n";
+                    String outVal = "Loaded Parameters:\r\n\r\n";
                     outVal += "Version: " + Constants.version + "\r\n";
                     outVal += "Debug Level: " + m_debugLevel + "\r\n";
                     outVal += "OverwriteSettings: " + m_overwriteSettings.ToString() + "\r\n";
