@@ -122,7 +122,7 @@ namespace elviNo
 
             bool onLocalNetwork = false;
 
-            if (Settings.m_runtimeMode == "vpn" && Settings.m_vpnProbeUrl == "" && NetUtils.IsNetworkAvailable())
+            if (Settings.m_runtimeMode == Constants.RUNTIME_MODE_VPN && Settings.m_vpnProbeUrl == "" && NetUtils.IsNetworkAvailable())
             {
                 GetVpnInfo(securityAgent);
                 CertUtils.addCACert("https://" + Settings.m_gatewayHost + "/json/ipsec/vpnPublicCerts");
@@ -256,7 +256,7 @@ namespace elviNo
                 var username = xml.XPathSelectElement("//vpnServerUsername").Value;
                 var password = xml.XPathSelectElement("//vpnServerPassword").Value;
 
-                securityAgent.createVpnEntry("lanlevo VPN Entry", vpnServer, username, password, 4);
+                securityAgent.createVpnEntry(Constants.RAS_VPN_ENTRY_NAME, vpnServer, username, password, (int)Constants.vpn_type.ikev2_mschap);
                 RegistryUtils.storeStringSetting("VpnProbeUrl", Settings.m_vpnProbeUrl);
             }
             catch (Exception e)
@@ -272,7 +272,7 @@ namespace elviNo
         {
             Logger.log(2, "checkVpn start. onLocalNetwork : " + onLocalNetwork);
 
-            if (Settings.m_runtimeMode != "vpn" || Settings.m_vpnProbeUrl == "")
+            if (Settings.m_runtimeMode != Constants.RUNTIME_MODE_VPN || Settings.m_vpnProbeUrl == "")
             {
                 return;
             }
@@ -284,7 +284,7 @@ namespace elviNo
             {
                 onLocalNetwork = true;
             }
-            isActive = securityAgent.isVpnEntryActive("lanlevo VPN Entry");
+            isActive = securityAgent.isVpnEntryActive(Constants.RAS_VPN_ENTRY_NAME);
 
 
             if (IsNetworkAvailable())
@@ -302,12 +302,12 @@ namespace elviNo
             if (onLocalNetwork && isActive != 0)
             {
                 Logger.log(1, "Disconnecting VPN.");
-                securityAgent.dialVpnEntry("lanlevo VPN Entry", 0);
+                securityAgent.dialVpnEntry(Constants.RAS_VPN_ENTRY_NAME, 0);
             }
             else if (!onLocalNetwork && isActive == 0)
             {
                 Logger.log(1, "Connecting VPN.");
-                securityAgent.dialVpnEntry("lanlevo VPN Entry", 1);
+                securityAgent.dialVpnEntry(Constants.RAS_VPN_ENTRY_NAME, 1);
             }
         }
 

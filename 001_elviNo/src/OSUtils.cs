@@ -375,7 +375,7 @@ namespace elviNo
                 {
                     groupString = RegistryUtils.getGroupsForUser(fullUserName, "", false).Trim();
 
-                    if (groupString == "__VELDEZO_NO_GROUPS__")
+                    if (groupString == Constants.NO_GROUPS)
                     {
                         if (groupRefreshIfNoGroups)
                         {
@@ -413,7 +413,7 @@ namespace elviNo
                 else
                 {
                     Logger.log(2, "No groups for user " + fullUserName);
-                    RegistryUtils.storeGroupsForUser(fullUserName, "__VELDEZO_NO_GROUPS__");
+                    RegistryUtils.storeGroupsForUser(fullUserName, Constants.NO_GROUPS);
                 }
 
                 return groupString;

@@ -98,7 +98,7 @@ namespace elviNo {
 
 			Logger.log(1, "Starting Cloud Connector...");
 
-			if (Settings.m_runtimeMode != "vpn") {
+			if (Settings.m_runtimeMode != Constants.RUNTIME_MODE_VPN) {
 				int componentsToDisable = Settings.m_disabledComponents == -1 ? 0 : 1;
 				bool started = false;
 				while (!started) {
@@ -264,8 +264,8 @@ namespace elviNo {
 					return;
 				}
 
-				int userNameMonitorIntervalMillis = 5 * 1000;
-				Logger.log(2, "Monitoring username every  " + 5 + " second(s)");
+				int userNameMonitorIntervalMillis = Constants.USERNAME_MONITOR_INTERVAL_SECONDS * 1000;
+				Logger.log(2, "Monitoring username every  " + Constants.USERNAME_MONITOR_INTERVAL_SECONDS + " second(s)");
 				while (!m_serviceStopping) {
 					Logger.log(4, "Performing username check...");
 					lock (Settings.m_usernameAndGroupsLock) {
@@ -493,13 +493,13 @@ namespace elviNo {
 			}
 
 			if (securityAgent != null) {
-				if (Settings.m_runtimeMode != "vpn") {
+				if (Settings.m_runtimeMode != Constants.RUNTIME_MODE_VPN) {
 					securityAgent.stop();
 				} else {
-					int vpnActiveCode = securityAgent.isVpnEntryActive("lanlevo VPN Entry");
+					int vpnActiveCode = securityAgent.isVpnEntryActive(Constants.RAS_VPN_ENTRY_NAME);
 					if (vpnActiveCode != 0) {
 						Logger.log(1, "Disconnecting VPN on stop.");
-						securityAgent.dialVpnEntry("lanlevo VPN Entry", 0);
+						securityAgent.dialVpnEntry(Constants.RAS_VPN_ENTRY_NAME, 0);
 					}
 				}
 

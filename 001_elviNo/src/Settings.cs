@@ -53,7 +53,7 @@ namespace elviNo
 
         public static string m_blockPageUrl = ""; // no
         public static string m_securityKey; // no
-        public static string m_runtimeMode = "gen4_auto"; 
+        public static string m_runtimeMode = Constants.RUNTIME_MODE_GEN4_AUTO; 
 
         public static string m_vpnProbeUrl = ""; // no
         public static int m_sslCompatability = 0; // non-default header
@@ -153,11 +153,11 @@ namespace elviNo
                 // debug mode replaced log level (1 = default)
                 m_debugLevel = RegistryUtils.getIntSetting("LogLevel", 1, false);
 
-                m_runtimeMode = RegistryUtils.getStringSetting("RuntimeMode", "normal", false);
+                m_runtimeMode = RegistryUtils.getStringSetting("RuntimeMode", Constants.RUNTIME_MODE_NORMAL, false);
 
-                if (m_runtimeMode == "gen4_saml")
+                if (m_runtimeMode == Constants.RUNTIME_MODE_GEN4_SAML)
                 {
-                    m_runtimeMode = "gen4_auto";
+                    m_runtimeMode = Constants.RUNTIME_MODE_GEN4_AUTO;
                 }
 
                 m_validateSsl = RegistryUtils.getIntSetting("ValidateSsl", 0, false);
@@ -261,7 +261,7 @@ namespace elviNo
                 m_sslCompatability = RegistryUtils.getIntSetting("SSLCompat", 0, false);
                 m_outlook365Bypass = RegistryUtils.getIntSetting("Outlook365Bypass", 1, false);
                 m_webExBypass = RegistryUtils.getIntSetting("WebExBypass", 1, false);
-                m_useSsl = RegistryUtils.getIntSetting("USSL", 1, false);
+                m_useSsl = RegistryUtils.getIntSetting("USSL", Constants.USSL_SSL_ENCRYPTION, false);
                 m_vpnProbeUrl = RegistryUtils.getStringSetting("VpnProbeUrl", "", false);
 
                 m_disabledComponents = RegistryUtils.getIntSetting("DisabledComponents", -1, false);
@@ -371,7 +371,7 @@ namespace elviNo
                 {
                     if (!String.IsNullOrWhiteSpace(m_mitmCaCert) && !String.IsNullOrWhiteSpace(m_sslCertDirectory)) {
                         System.IO.Directory.CreateDirectory(m_sslCertDirectory);
-                        m_mitmPemFilePath = m_sslCertDirectory + @"\ibsacert.pem";
+                        m_mitmPemFilePath = m_sslCertDirectory + @"\" + Constants.GATEWAY_MITM_PEM_FILENAME;
                         System.IO.File.WriteAllText(m_mitmPemFilePath, m_mitmCaCert);
                     }                
                 }
@@ -511,9 +511,9 @@ namespace elviNo
 
         public static Boolean isProxyBasedRuntimeMode()
         {
-            return (Settings.m_runtimeMode == "gen4_saml" ||
-                    Settings.m_runtimeMode == "gen4_auto" ||
-                    Settings.m_runtimeMode == "gen5_auto");
+            return (Settings.m_runtimeMode == Constants.RUNTIME_MODE_GEN4_SAML ||
+                    Settings.m_runtimeMode == Constants.RUNTIME_MODE_GEN4_AUTO ||
+                    Settings.m_runtimeMode == Constants.RUNTIME_MODE_GEN5_AUTO);
         }
 
         public static void updateLoggedOnUsernameAndGroups(lanleVoSecurityAgent securityAgent, Boolean groupRefreshIfNoGroups)
